@@ -9,8 +9,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 public class PortalTests
 {
-    // 1:1..1:3 one saved position (1:2, 1:3 duplicates), 1:4 with an extra instance, 1:5 registered twice, 1:6 local only.
-    const string World = "portal_wood 101 10 0 5 home\nportal_wood 101 10 0 5 home\nportal_wood 101 10 0 5 home\nportal_wood 101 -4 0 2 mine instances=2\nportal_stone 202 300 0 40 camp registry=2\nportal_wood 202 310 0 40 scratch saved=0";
+    // 1:1..1:3 one saved position (1:2, 1:3 duplicates), 1:4 with an extra instance, 1:5 registered twice, 1:6 local only at 1:5's position.
+    const string World = "portal_wood 101 10 0 5 home\nportal_wood 101 10 0 5 home\nportal_wood 101 10 0 5 home\nportal_wood 101 -4 0 2 mine instances=2\nportal_stone 202 300 0 40 camp registry=2\nportal_stone 202 300 0 40 camp saved=0";
     readonly string config = Directory.CreateTempSubdirectory().FullName;
     readonly StringWriter log = new();
     string Start(int minutes = 0)
@@ -35,7 +35,7 @@ public class PortalTests
         var id = Regex.Match(text, @"AUDIT (\w+)").Groups[1].Value;
         Assert.Contains($"Next: vehicle portals repair {id} --dedupe --confirm", text);
         var report = File.ReadAllText(Path.Combine(config, "PortalAudits", id + ".txt"));
-        Assert.Contains("id=1:3 ship=101", report); Assert.Contains("plan=remove keep=1:1", report); Assert.Contains("id=1:6 ship=202 tag='scratch'", report);
+        Assert.Contains("id=1:3 ship=101", report); Assert.Contains("plan=remove keep=1:1", report); Assert.Contains("id=1:6 ship=202 tag='camp'", report);
         PortalCommands.Reset();
         Assert.Contains("portals=2 ", Cmd("vehicle portals audit 202"));
     }
@@ -52,6 +52,7 @@ public class PortalTests
         Start(); var id = Audit();
         Assert.Contains("started: 2 selected", Cmd($"vehicle portals repair {id} --dedupe --confirm"));
         Assert.Contains("in progress", Cmd("vehicle portals audit"));
+        MonoBehaviour.Step(); Assert.Equal(4, ZDOMan.instance!.m_portalObjects.Values.Sum(l => l.Count)); // first batch detached
         Assert.Contains("COMPLETE: removed 2 saved records; 4 ship portals remain", Until("COMPLETE"));
         Assert.True(Get(1) != null && Get(2) == null && Get(3) == null);
         Assert.Contains("COMPLETE", File.ReadAllText(Path.Combine(config, "PortalAudits", id + ".txt")));
@@ -118,15 +119,20 @@ public class PortalTests
         var world = Path.Combine(config, "world.txt"); File.WriteAllText(world, World);
         var server = Example($"--port {port}"); server.StandardOutput.ReadLine();
         var client = Example($"--connect 127.0.0.1:{port}"); client.StandardOutput.ReadLine();
-        client.StandardInput.WriteLine("vehicle portals audit");
-        Assert.StartsWith("CLIENT ship portal instances=7 uniqueRecords=6", Read(client, "CLIENT"));
-        var clientAudit = Read(client, "AUDIT ").Split(' ', ':')[1];
-        server.StandardInput.WriteLine($"vehicle portals repair {clientAudit}");
-        Read(server, "Portal operation failed: A fresh audit belonging to this player");
-        client.StandardInput.WriteLine($"vehicle portals repair {clientAudit} --dedupe --confirm");
-        Read(client, $"CLEANUP {clientAudit} COMPLETE");
-        foreach (var p in new[] { client, server }) { p.StandardInput.WriteLine("quit"); p.WaitForExit(5000); }
+        try
+        {
+            client.StandardInput.WriteLine("vehicle portals audit");
+            Assert.StartsWith("CLIENT ship portal instances=7 uniqueRecords=6", Read(client, "CLIENT"));
+            var clientAudit = Read(client, "AUDIT ").Split(' ', ':')[1];
+            server.StandardInput.WriteLine($"vehicle portals repair {clientAudit}");
+            Read(server, "Portal operation failed: A fresh audit belonging to this player");
+            client.StandardInput.WriteLine($"vehicle portals repair {clientAudit} --dedupe --confirm");
+            Read(client, $"CLEANUP {clientAudit} COMPLETE");
+            client.StandardInput.WriteLine("vehicle portals audit");
+            Assert.StartsWith("CLIENT ship portal instances=6 ", Read(client, "CLIENT"));
+        }
+        finally { client.Kill(); server.Kill(); }
         Process Example(string mode) => Process.Start(new ProcessStartInfo("dotnet", $"\"{typeof(Host).Assembly.Location}\" \"{world}\" {mode} --config \"{config}\"") { RedirectStandardInput = true, RedirectStandardOutput = true })!;
-        static string Read(Process p, string start) { for (string? line; (line = p.StandardOutput.ReadLine()) != null;) if (line.StartsWith(start)) return line; throw new EndOfStreamException(start); }
+        static string Read(Process p, string start) { for (string? line; (line = p.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20)).Result) != null;) if (line.StartsWith(start)) return line; throw new EndOfStreamException(start); }
     }
 }
