@@ -80,12 +80,11 @@ public static class PortalCommands
     static Dictionary<ZDOID, ZDO> SelectRecords(int? ship) => ZDOMan.instance.m_objectsByID.Values.Where(z => PortalRegistry.IsShipPortal(z) && (!ship.HasValue || z.GetInt(ValheimVehicles.Shared.Constants.VehicleZdoVars.MBParentId, 0) == ship.Value)).ToDictionary(z => z.m_uid);
     static PortalAuditReport Describe(Dictionary<ZDOID, ZDO> records, bool includeRecords = true, PortalDuplicatePlan? plan = null)
     {
-        var selected = records;
         var instances = Resources.FindObjectsOfTypeAll<TeleportWorld>().Select(p => p.m_nview).Where(v => v != null && v.IsValid()).ToList();
         var duplicates = instances.GroupBy(v => v.GetZDO()).ToDictionary(g => g.Key, g => g.ToList());
         var registered = ZDOMan.instance.m_portalObjects.Values.SelectMany(l => l).Where(z => z != null).GroupBy(z => z).ToDictionary(g => g.Key, g => g.Count());
         var wrongSector = ZDOMan.instance.m_portalObjects.SelectMany(p => p.Value.Where(z => z != null && z.GetSectorIndex() != p.Key)).GroupBy(z => z).ToDictionary(g => g.Key, g => g.Count());
-        var ordinary = ZDOMan.instance.m_objectsBySector.Where(l => l != null).SelectMany(l => l).Where(z => z != null && selected.ContainsKey(z.m_uid)).GroupBy(z => z).ToDictionary(g => g.Key, g => g.Count());
+        var ordinary = ZDOMan.instance.m_objectsBySector.Where(l => l != null).SelectMany(l => l).Where(z => z != null && records.ContainsKey(z.m_uid)).GroupBy(z => z).ToDictionary(g => g.Key, g => g.Count());
         var lines = new List<string>();
         if (includeRecords) foreach (var z in records.Values)
         {
@@ -96,7 +95,7 @@ public static class PortalCommands
         }
         var invalidRegistry = ZDOMan.instance.m_portalObjects.Values.Sum(l => l.Count(z => !PortalRegistry.IsPortal(z) || !ReferenceEquals(ZDOMan.instance.GetZDO(z.m_uid), z)));
         var localMembers = VehiclePiecesController.ActiveInstances.Values.Where(c => c != null).Sum(c => c.m_portals.Count);
-        int selectedInstances = duplicates.Where(p => selected.ContainsKey(p.Key.m_uid)).Sum(p => p.Value.Count);
+        int selectedInstances = duplicates.Where(p => records.ContainsKey(p.Key.m_uid)).Sum(p => p.Value.Count);
         return new PortalAuditReport($"portals={records.Count} instances={selectedInstances} registry={records.Values.Sum(z => registered.TryGetValue(z, out var c) ? c : 0)} ordinary={ordinary.Values.Sum()} invalidRegistry={invalidRegistry} tracked={localMembers} preventedCreates={PortalRegistry.PreventedCreations}" + (plan == null ? "" : " " + plan.Summary), lines);
     }
     static string Execute(string[] args, long owner)
