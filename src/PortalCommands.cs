@@ -74,14 +74,14 @@ public static class PortalCommands
     {
         if (ZNet.instance == null) return;
         if (ZNet.instance.IsServer()) { try { Print(Execute(args, ZDOMan.GetSessionID())); } catch (Exception e) { Print("Portal operation failed: " + e.Message); } return; }
-        if (args.Length > 0 && args[0] == "audit") { var clients = Resources.FindObjectsOfTypeAll<TeleportWorld>().Select(p => p.m_nview).Where(v => v != null && v.IsValid() && PortalRegistry.IsShipPortal(v.GetZDO())).ToList(); Print($"CLIENT ship portal instances={clients.Count} uniqueRecords={clients.Select(v => v.GetZDO().m_uid).Distinct().Count()}. Requesting server audit..."); }
+        if (args.Length > 0 && args[0] == "audit") { var views = Resources.FindObjectsOfTypeAll<TeleportWorld>().Select(p => p.m_nview).Where(v => v != null && v.IsValid() && PortalRegistry.IsShipPortal(v.GetZDO())).ToList(); Print($"CLIENT ship portal instances={views.Count} uniqueRecords={views.Select(v => v.GetZDO().m_uid).Distinct().Count()}. Requesting server audit..."); }
         ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.instance.GetServerPeer().m_uid, Request, string.Join(" ", args));
     }
     static Dictionary<ZDOID, ZDO> SelectRecords(int? ship) => ZDOMan.instance.m_objectsByID.Values.Where(z => PortalRegistry.IsShipPortal(z) && (!ship.HasValue || z.GetInt(ValheimVehicles.Shared.Constants.VehicleZdoVars.MBParentId, 0) == ship.Value)).ToDictionary(z => z.m_uid);
     static PortalAuditReport Describe(Dictionary<ZDOID, ZDO> records, bool includeRecords = true, PortalDuplicatePlan? plan = null)
     {
         var instances = Resources.FindObjectsOfTypeAll<TeleportWorld>().Select(p => p.m_nview).Where(v => v != null && v.IsValid()).ToList();
-        var duplicates = instances.GroupBy(v => v.GetZDO()).ToDictionary(g => g.Key, g => g.ToList());
+        var byRecord = instances.GroupBy(v => v.GetZDO()).ToDictionary(g => g.Key, g => g.ToList());
         var registered = ZDOMan.instance.m_portalObjects.Values.SelectMany(l => l).Where(z => z != null).GroupBy(z => z).ToDictionary(g => g.Key, g => g.Count());
         var wrongSector = ZDOMan.instance.m_portalObjects.SelectMany(p => p.Value.Where(z => z != null && z.GetSectorIndex() != p.Key)).GroupBy(z => z).ToDictionary(g => g.Key, g => g.Count());
         var ordinary = ZDOMan.instance.m_objectsBySector.Where(l => l != null).SelectMany(l => l).Where(z => z != null && records.ContainsKey(z.m_uid)).GroupBy(z => z).ToDictionary(g => g.Key, g => g.Count());
@@ -89,13 +89,13 @@ public static class PortalCommands
         if (includeRecords) foreach (var z in records.Values)
         {
             registered.TryGetValue(z, out var r); ordinary.TryGetValue(z, out var o); wrongSector.TryGetValue(z, out var ws);
-            duplicates.TryGetValue(z, out var list);
+            byRecord.TryGetValue(z, out var list);
             var locations = list == null ? "" : string.Join(",", list.Select(v => v.GetInstanceID() + "@" + v.transform.position));
             lines.Add($"id={z.m_uid} ship={z.GetInt(ValheimVehicles.Shared.Constants.VehicleZdoVars.MBParentId, 0)} tag='{z.GetString(ZDOVars.s_tag)}' pos={z.GetPosition()} sector={z.GetSectorIndex()} registry={r} wrongSector={ws} ordinary={o} instances=[{locations}]" + (plan == null ? "" : " " + plan.Describe(z.m_uid)));
         }
         var invalidRegistry = ZDOMan.instance.m_portalObjects.Values.Sum(l => l.Count(z => !PortalRegistry.IsPortal(z) || !ReferenceEquals(ZDOMan.instance.GetZDO(z.m_uid), z)));
         var localMembers = VehiclePiecesController.ActiveInstances.Values.Where(c => c != null).Sum(c => c.m_portals.Count);
-        int selectedInstances = duplicates.Where(p => records.ContainsKey(p.Key.m_uid)).Sum(p => p.Value.Count);
+        int selectedInstances = byRecord.Where(p => records.ContainsKey(p.Key.m_uid)).Sum(p => p.Value.Count);
         return new PortalAuditReport($"portals={records.Count} instances={selectedInstances} registry={records.Values.Sum(z => registered.TryGetValue(z, out var c) ? c : 0)} ordinary={ordinary.Values.Sum()} invalidRegistry={invalidRegistry} tracked={localMembers} preventedCreates={PortalRegistry.PreventedCreations}" + (plan == null ? "" : " " + plan.Summary), lines);
     }
     static string Execute(string[] args, long owner)
